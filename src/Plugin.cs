@@ -172,7 +172,7 @@ namespace DSPRecipeSlots
         // ---------- 投料 InsertInto 扩展（研究站 / 消耗>6） ----------
 
         // 入口1: int entityId
-        [HarmonyPatch(typeof(PlanetFactory), "InsertInto", typeof(int), typeof(int), typeof(int), typeof(byte), typeof(byte), typeof(byte).MakeByRefType())]
+        [HarmonyPatch(typeof(PlanetFactory), "InsertInto", new[] { typeof(int), typeof(int), typeof(int), typeof(byte), typeof(byte), typeof(byte) }, new[] { ArgumentType.Normal, ArgumentType.Normal, ArgumentType.Normal, ArgumentType.Normal, ArgumentType.Normal, ArgumentType.Out })]
         internal static class InsertIntoIntPatch
         {
             static bool Prefix(PlanetFactory __instance, int entityId, int itemId, byte itemCount, byte itemInc, out byte remainInc, ref int __result)
@@ -222,7 +222,7 @@ namespace DSPRecipeSlots
         }
 
         // 入口2: uint ioTargetTypedId
-        [HarmonyPatch(typeof(PlanetFactory), "InsertInto", typeof(uint), typeof(int), typeof(int), typeof(byte), typeof(byte), typeof(byte).MakeByRefType())]
+        [HarmonyPatch(typeof(PlanetFactory), "InsertInto", new[] { typeof(uint), typeof(int), typeof(int), typeof(byte), typeof(byte), typeof(byte) }, new[] { ArgumentType.Normal, ArgumentType.Normal, ArgumentType.Normal, ArgumentType.Normal, ArgumentType.Normal, ArgumentType.Out })]
         internal static class InsertIntoUIntPatch
         {
             /// <summary>
@@ -339,7 +339,7 @@ namespace DSPRecipeSlots
     }
 
     // ---------- 传送带取料 CargoPath.TryPickItem 扩展（needs>6 时按全长 needs 匹配） ----------
-    [HarmonyPatch(typeof(CargoPath), "TryPickItem", typeof(int), typeof(int), typeof(int), typeof(int[]), typeof(byte).MakeByRefType(), typeof(byte).MakeByRefType())]
+    [HarmonyPatch(typeof(CargoPath), "TryPickItem", new[] { typeof(int), typeof(int), typeof(int), typeof(int[]), typeof(byte), typeof(byte) }, new[] { ArgumentType.Normal, ArgumentType.Normal, ArgumentType.Normal, ArgumentType.Normal, ArgumentType.Out, ArgumentType.Out })]
     internal static class CargoPathTryPickItemPatch
     {
         static bool Prefix(CargoPath __instance, int index, int length, int filter, int[] needs, out byte stack, out byte inc, ref int __result)
@@ -491,7 +491,7 @@ namespace DSPRecipeSlots
 
     // ---------- 储物取料 StorageComponent.TakeTailItems 扩展 ----------
     // 扩展：needs>6 时从尾部扫描各格，按全长 needs 匹配。
-    [HarmonyPatch(typeof(StorageComponent), "TakeTailItems", typeof(int).MakeByRefType(), typeof(int).MakeByRefType(), typeof(int[]), typeof(int).MakeByRefType(), typeof(bool))]
+    [HarmonyPatch(typeof(StorageComponent), "TakeTailItems", new[] { typeof(int), typeof(int), typeof(int[]), typeof(int), typeof(bool) }, new[] { ArgumentType.Ref, ArgumentType.Ref, ArgumentType.Normal, ArgumentType.Out, ArgumentType.Normal })]
     internal static class StorageTakeTailItemsPatch
     {
         static bool Prefix(StorageComponent __instance, ref int itemId, ref int count, int[] needs, out int inc, bool useBan, ref bool __result)
@@ -555,7 +555,7 @@ namespace DSPRecipeSlots
 
     // ---------- 物流站取料 StationComponent.TakeItem 扩展 ----------
     // 扩展：needs>6 时扫描 storage 各格。
-    [HarmonyPatch(typeof(StationComponent), "TakeItem", typeof(int).MakeByRefType(), typeof(int).MakeByRefType(), typeof(int[]), typeof(int).MakeByRefType())]
+    [HarmonyPatch(typeof(StationComponent), "TakeItem", new[] { typeof(int), typeof(int), typeof(int[]), typeof(int) }, new[] { ArgumentType.Ref, ArgumentType.Ref, ArgumentType.Normal, ArgumentType.Out })]
     internal static class StationTakeItemPatch
     {
         static bool Prefix(StationComponent __instance, ref int _itemId, ref int _count, int[] _needs, out int _inc)
@@ -597,7 +597,7 @@ namespace DSPRecipeSlots
 
     // ---------- PlanetFactory.PickFrom(int) / PickFrom(uint) 扩展（needs>6 时从产物中按全长 needs 匹配） ----------
     // 注：分拣器从传送带取货走的是 CargoPath.TryPickItem（见上），不走这里。
-    [HarmonyPatch(typeof(PlanetFactory), "PickFrom", typeof(int), typeof(int), typeof(int), typeof(int[]), typeof(byte).MakeByRefType(), typeof(byte).MakeByRefType())]
+    [HarmonyPatch(typeof(PlanetFactory), "PickFrom", new[] { typeof(int), typeof(int), typeof(int), typeof(int[]), typeof(byte), typeof(byte) }, new[] { ArgumentType.Normal, ArgumentType.Normal, ArgumentType.Normal, ArgumentType.Normal, ArgumentType.Out, ArgumentType.Out })]
     internal static class PickFromIntM2Patch
     {
         static bool Prefix(PlanetFactory __instance, int entityId, int offset, int filter, int[] needs, out byte stack, out byte inc, ref int __result)
@@ -647,7 +647,7 @@ namespace DSPRecipeSlots
             return 0;
         }
     }
-    [HarmonyPatch(typeof(PlanetFactory), "PickFrom", typeof(uint), typeof(int), typeof(int), typeof(int[]), typeof(byte).MakeByRefType(), typeof(byte).MakeByRefType())]
+    [HarmonyPatch(typeof(PlanetFactory), "PickFrom", new[] { typeof(uint), typeof(int), typeof(int), typeof(int[]), typeof(byte), typeof(byte) }, new[] { ArgumentType.Normal, ArgumentType.Normal, ArgumentType.Normal, ArgumentType.Normal, ArgumentType.Out, ArgumentType.Out })]
     internal static class PickFromUIntM2Patch
     {
         const uint AssemblerTag = 1u << 25;
