@@ -2,6 +2,7 @@
 // and takes each patched path once, printing what came back. Run from the project root, so the config
 // file lands in BepInEx/config/ there.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using DSPRecipeSlots;
@@ -102,6 +103,47 @@ static class Program
         Console.WriteLine("[10] production lab, seven inputs: needs " + J(lab.needs));
         foreach (int input in Inputs.Take(7)) factory.InsertInto(lab.entityId, 0, input, 1, 0, out remainInc);
         Console.WriteLine("[10] served " + J(lab.served) + ", InternalUpdateAssemble reports " + lab.InternalUpdateAssemble() + ", produced " + J(lab.produced));
+        OpenWindows(factory, aid);
+    }
+
+    static void OpenWindows(PlanetFactory factory, int aid)
+    {
+        new GameObject("UI Root", typeof(RectTransform)).AddComponent<UIRoot>();
+        UIAssemblerWindow window = UIRoot.instance.uiGame.assemblerWindow;
+        window.assemblerId = aid;
+        window._OnUpdate();
+        Console.WriteLine("[11] assembler window, eight inputs: " + Layout(window));
+
+        int three = factory.AddAssembler();
+        ref AssemblerComponent a = ref factory.factorySystem.assemblerPool[three];
+        a.SetRecipe(3, new RecipeExecuteData { requires = new[] { 1101, 1102 }, requireCounts = new[] { 1, 1 }, products = new[] { 1201, 1202, 1203 }, timeSpend = 60 });
+        a.produced[2] = 5;
+        window.assemblerId = three;
+        window._OnUpdate();
+        Console.WriteLine("[11] assembler window, three products: " + Layout(window));
+
+        Slots(window).First().Find("product-icon").GetComponent<Button>().onClick.Invoke();
+        Console.WriteLine("[12] clicked the third product's slot: package holds "
+            + string.Join(", ", GameMain.mainPlayer.package.grids.Where(g => g.count > 0).Select(g => g.count + " of " + g.itemId)) + "; produced " + J(a.produced));
+
+        UILabWindow labWindow = UIRoot.instance.uiGame.labWindow;
+        labWindow._OnInit();
+        labWindow._OnUpdate();
+        Console.WriteLine("[13] lab window, " + labWindow.itemButtons.Length + " slots: " + string.Join(" ", labWindow.itemButtons.Select(b =>
+            labWindow.windowTrans.InverseTransformPoint(b.transform.position).ToString("F0").Replace(", 0)", ")") + (b.GetComponent<UIButton>().tips.itemId == 0 ? "blank" : ""))));
+    }
+
+    /// <summary>The window's size, the arrow group's place and each slot the plugin added, where it sits.</summary>
+    static string Layout(UIAssemblerWindow w)
+    {
+        return "window " + w.windowTrans.sizeDelta.ToString("F0") + ", arrow at " + w.speedGroup.anchoredPosition.ToString("F0") + ", game's product row shown " + w.productGroup.gameObject.activeSelf
+            + ", slots " + string.Join(" ", Slots(w).Select(t => t.name.Substring(12) + ((RectTransform)t).anchoredPosition.ToString("F0")));
+    }
+
+    /// <summary>The slots the plugin added to the window that are shown.</summary>
+    static IEnumerable<Transform> Slots(UIAssemblerWindow w)
+    {
+        return Enumerable.Range(0, w.produceGroup.childCount).Select(w.produceGroup.GetChild).Where(t => t.gameObject.activeSelf && t.name.StartsWith("recipeslots-"));
     }
 
     static string J(int[] a) { return "[" + string.Join(",", a) + "]"; }
