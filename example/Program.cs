@@ -60,7 +60,7 @@ static class Program
         Console.WriteLine("[4] belt: TryPickItem " + picked + ", CanPickItemFromRear " + canRear + ", TryPickItemAtRear " + rear + " (needIdx " + needIdx + "), cargo left " + belt.cargoContainer.cargoPool.Count(c => c.item != 0));
 
         var box = new StorageComponent(10);
-        box.AddItem(1107, 30, 12);
+        box.AddItem(1107, 30, 40);
         int itemId = 0, count = 10;
         box.TakeTailItems(ref itemId, ref count, a.needs, out int takenInc, false);
         Console.WriteLine("[5] storage: TakeTailItems took " + count + " of " + itemId + " (inc " + takenInc + "), box keeps " + box.grids[0].count);

@@ -3,7 +3,7 @@ using HarmonyLib;
 
 namespace DSPRecipeSlots
 {
-    // Sizes the assembler's needs array to the recipe's input count (at least six).
+    // Sizes the assembler's needs array to the recipe's input count (at least six), unless Core.EnableNeedsLoop is off.
     [HarmonyPatch(typeof(AssemblerComponent), "SetRecipe")]
     internal static class AssemblerNeedsResizePatch
     {
@@ -12,6 +12,7 @@ namespace DSPRecipeSlots
         {
             try
             {
+                if (!NeedsUtil.Enabled()) return;
                 RecipeExecuteData r = __instance.recipeExecuteData;
                 if (r == null || r.requires == null) return;
                 // Never below six lanes, one per input beyond that. The array is replaced, and so

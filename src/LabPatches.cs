@@ -120,6 +120,7 @@ namespace DSPRecipeSlots
                 {
                     // Research labs are sized in UpdateNeedsResearch instead.
                     if (__instance.researchMode) return;
+                    if (!NeedsUtil.Enabled()) return;
                     RecipeExecuteData d = __instance.recipeExecuteData;
                     if (d == null || d.requires == null) return;
                     // Never below six lanes, one per input beyond that; the array is replaced only
