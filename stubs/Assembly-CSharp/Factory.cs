@@ -11,6 +11,12 @@ internal static class Six
     /// <summary>No list asks for anything; otherwise the item must be among its first six.</summary>
     internal static bool Wants(int[] needs, int item) { return needs == null || IndexOf(needs, item) >= 0; }
 
+    /// <summary>Each of the first six inputs is asked for while less than two rounds of it are served.</summary>
+    internal static void AskShort(int[] needs, RecipeExecuteData d, int[] served)
+    {
+        for (int i = 0; i < 6; i++) needs[i] = i < d.requires.Length && served[i] < d.requireCounts[i] * 2 ? d.requires[i] : 0;
+    }
+
     /// <summary>Moves count of stock's items out, with their share of its inc points.</summary>
     internal static int TakeInc(ref int stock, ref int inc, int count)
     {
@@ -44,13 +50,11 @@ public struct AssemblerComponent
         produced = new int[data.products.Length];
     }
 
-    /// <summary>Each of the first six inputs is asked for while less than two rounds of it are served.</summary>
     public void UpdateNeeds()
     {
         RecipeExecuteData d = recipeExecuteData;
         if (d == null) return;
-        for (int i = 0; i < 6; i++)
-            needs[i] = i < d.requires.Length && served[i] < d.requireCounts[i] * 2 ? d.requires[i] : 0;
+        Six.AskShort(needs, d, served);
     }
 }
 
@@ -92,8 +96,7 @@ public struct LabComponent
     {
         RecipeExecuteData d = recipeExecuteData;
         if (d == null) return;
-        for (int i = 0; i < 6; i++)
-            needs[i] = i < d.requires.Length && served[i] < d.requireCounts[i] * 2 ? d.requires[i] : 0;
+        Six.AskShort(needs, d, served);
     }
 
     /// <summary>One round when the first six inputs are served: 1, else 0.</summary>
