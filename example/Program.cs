@@ -122,9 +122,14 @@ static class Program
         window._OnUpdate();
         Console.WriteLine("[11] assembler window, three products: " + Layout(window));
 
-        Slots(window).First().Find("product-icon").GetComponent<Button>().onClick.Invoke();
-        Console.WriteLine("[12] clicked the third product's slot: package holds "
-            + string.Join(", ", GameMain.mainPlayer.package.grids.Where(g => g.count > 0).Select(g => g.count + " of " + g.itemId)) + "; produced " + J(a.produced));
+        Transform slot = Slots(window).FirstOrDefault();
+        if (slot == null) Console.WriteLine("[12] no extra product slot is shown, so there is none to click");
+        else
+        {
+            slot.Find("product-icon").GetComponent<Button>().onClick.Invoke();
+            Console.WriteLine("[12] clicked the third product's slot: package holds "
+                + string.Join(", ", GameMain.mainPlayer.package.grids.Where(g => g.count > 0).Select(g => g.count + " of " + g.itemId)) + "; produced " + J(a.produced));
+        }
 
         UILabWindow labWindow = UIRoot.instance.uiGame.labWindow;
         labWindow._OnInit();
