@@ -102,7 +102,8 @@ static class Program
         lab.UpdateNeedsAssemble();
         Console.WriteLine("[10] production lab, seven inputs: needs " + J(lab.needs));
         foreach (int input in Inputs.Take(7)) factory.InsertInto(lab.entityId, 0, input, 1, 0, out remainInc);
-        Console.WriteLine("[10] served " + J(lab.served) + ", InternalUpdateAssemble reports " + lab.InternalUpdateAssemble() + ", produced " + J(lab.produced));
+        uint made = lab.InternalUpdateAssemble();
+        Console.WriteLine("[10] InternalUpdateAssemble reports " + made + ", served after the round " + J(lab.served) + ", produced " + J(lab.produced));
         OpenWindows(factory, aid);
     }
 

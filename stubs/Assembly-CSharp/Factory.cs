@@ -1,6 +1,7 @@
 // Stand-in for the game's factory types (Assembly-CSharp): recipes, assemblers, labs, the planet
-// factory and its factory system. Not the game's code: each patched method does the plain six-slot
-// work (nothing past the sixth input, need or matrix), written from how src/ calls it.
+// factory and its factory system. Not the game's code: needs, inserts and picks do the plain
+// six-slot work (nothing past the sixth input, need or matrix), while a production round needs every
+// input of its recipe and a research round spends every lane; written from how src/ calls it.
 using System;
 
 /// <summary>The six-slot rule of the plain game: only the first six entries of a list count.</summary>
@@ -99,26 +100,26 @@ public struct LabComponent
         Six.AskShort(needs, d, served);
     }
 
-    /// <summary>One round when the first six inputs are served: 1, else 0.</summary>
+    /// <summary>One round when each input of the recipe is served, and spent: 1, else 0.</summary>
     public uint InternalUpdateAssemble()
     {
         RecipeExecuteData d = recipeExecuteData;
         if (d == null) return 0;
-        int n = Math.Min(6, d.requires.Length);
-        for (int i = 0; i < n; i++)
+        for (int i = 0; i < d.requires.Length; i++)
             if (served[i] < d.requireCounts[i]) { replicating = false; return 0; }
-        for (int i = 0; i < n; i++) served[i] -= d.requireCounts[i];
+        for (int i = 0; i < d.requires.Length; i++) served[i] -= d.requireCounts[i];
         for (int j = 0; j < produced.Length; j++) produced[j]++;
         replicating = true;
         return 1;
     }
 
-    /// <summary>One round when each of the first six lanes holds its points; the points are spent.</summary>
+    /// <summary>One round when each lane of both matrixPoints and matrixServed holds its points; the points are spent.</summary>
     public uint InternalUpdateResearch()
     {
-        for (int i = 0; i < 6; i++)
+        int n = Math.Min(matrixPoints.Length, matrixServed.Length);
+        for (int i = 0; i < n; i++)
             if (matrixPoints[i] > 0 && matrixServed[i] < matrixPoints[i]) { replicating = false; return 0; }
-        for (int i = 0; i < 6; i++) matrixServed[i] -= matrixPoints[i];
+        for (int i = 0; i < n; i++) matrixServed[i] -= matrixPoints[i];
         replicating = true;
         return 1;
     }
