@@ -586,9 +586,9 @@ namespace DSPRecipeSlots
             if (a.produced[index] <= 0) return;
             // 手里有东西就不取。
             if (player.inhandItemId > 0) return;
-            int leftover = player.TryAddItemToPackage(products[index], a.produced[index], 0, false, 0, false);
-            factory.factorySystem.assemblerPool[id].produced[index] = 0;
-            if (leftover > 0) UIItemup.Up(products[index], leftover);
+            int added = player.TryAddItemToPackage(products[index], a.produced[index], 0, false, 0, false);
+            factory.factorySystem.assemblerPool[id].produced[index] -= added;
+            if (added > 0) UIItemup.Up(products[index], added);
         }
 
         /// <summary>

@@ -104,6 +104,11 @@ namespace DSPRecipeSlots.Tests
             Assert.Equal(new[] { 4, 0, 0 }, a.produced);
             Assert.Equal(1203, GameMain.mainPlayer.package.grids[0].itemId);
             Assert.Equal(5, GameMain.mainPlayer.package.grids[0].count);
+            a.produced[2] = 5;
+            GameMain.mainPlayer.package = new StorageComponent(1);
+            GameMain.mainPlayer.package.grids[0].stackSize = 3;
+            button.onClick.Invoke();
+            Assert.Equal(new[] { 4, 0, 2 }, a.produced);
         }
     }
 
