@@ -598,7 +598,7 @@ namespace DSPRecipeSlots
     // ---------- PlanetFactory.PickFrom(int) / PickFrom(uint) 扩展（needs>6 时从产物中按全长 needs 匹配） ----------
     // 注：分拣器从传送带取货走的是 CargoPath.TryPickItem（见上），不走这里。
     [HarmonyPatch(typeof(PlanetFactory), "PickFrom", new[] { typeof(int), typeof(int), typeof(int), typeof(int[]), typeof(byte), typeof(byte) }, new[] { ArgumentType.Normal, ArgumentType.Normal, ArgumentType.Normal, ArgumentType.Normal, ArgumentType.Out, ArgumentType.Out })]
-    internal static class PickFromIntM2Patch
+    internal static class PickFromIntPatch
     {
         static bool Prefix(PlanetFactory __instance, int entityId, int offset, int filter, int[] needs, out byte stack, out byte inc, ref int __result)
         {
@@ -615,10 +615,10 @@ namespace DSPRecipeSlots
                 lock (__instance.entityMutexs[entityId])
                 {
                     int[] products; int[] produced;
-                    // A missing recipe leaves products null, and M2Pick then returns 0.
+                    // A missing recipe leaves products null, and PickProduct then returns 0.
                     if (assemblerId > 0) { ref var f = ref __instance.factorySystem.assemblerPool[assemblerId]; products = f.recipeExecuteData?.products; produced = f.produced; }
                     else { ref var l = ref __instance.factorySystem.labPool[labId]; products = l.recipeExecuteData?.products; produced = l.produced; }
-                    __result = M2Pick(products, produced, filter, needs);
+                    __result = PickProduct(products, produced, filter, needs);
                     return false;
                 }
             }
@@ -629,7 +629,7 @@ namespace DSPRecipeSlots
             }
         }
 
-        internal static int M2Pick(int[] products, int[] produced, int filter, int[] needs)
+        internal static int PickProduct(int[] products, int[] produced, int filter, int[] needs)
         {
             if (products == null || produced == null) return 0;
             int n = products.Length;
@@ -648,7 +648,7 @@ namespace DSPRecipeSlots
         }
     }
     [HarmonyPatch(typeof(PlanetFactory), "PickFrom", new[] { typeof(uint), typeof(int), typeof(int), typeof(int[]), typeof(byte), typeof(byte) }, new[] { ArgumentType.Normal, ArgumentType.Normal, ArgumentType.Normal, ArgumentType.Normal, ArgumentType.Out, ArgumentType.Out })]
-    internal static class PickFromUIntM2Patch
+    internal static class PickFromUIntPatch
     {
         const uint AssemblerTag = 1u << 25;
         const uint LabTag = 7u << 24;
@@ -679,7 +679,7 @@ namespace DSPRecipeSlots
                     products = l.recipeExecuteData?.products; produced = l.produced; mtx = __instance.entityMutexs[l.entityId];
                 }
                 // Locks the owning entity's mutex, the same one insert and the int overload use.
-                lock (mtx) { __result = PickFromIntM2Patch.M2Pick(products, produced, filter, needs); }
+                lock (mtx) { __result = PickFromIntPatch.PickProduct(products, produced, filter, needs); }
                 return false;
             }
             catch (Exception e)
