@@ -119,8 +119,8 @@ namespace DSPRecipeSlots
                 // Input multiplier for the demand test below. Integer division, so speedOverride
                 // 100 with timeSpend 60 gives 100*180/60+1 = 301. It is never below 2, so a slot
                 // stays demanded until served reaches at least twice its requireCount.
-                int timeSpend = __instance.speedOverride * 180 / data.timeSpend + 1;
-                if (timeSpend < 2) timeSpend = 2;
+                int multiplier = __instance.speedOverride * 180 / data.timeSpend + 1;
+                if (multiplier < 2) multiplier = 2;
                 int cap = needs.Length;
                 if (cap <= 0) return;
                 int idx = 0;
@@ -130,12 +130,10 @@ namespace DSPRecipeSlots
                 {
                     for (int r = 0; r < nreq && idx < cap; r++)
                     {
-                        int sreq = r;
-                        int sserved = r;
                         // served and requireCounts are indexed by recipe slot. These bounds checks
                         // skip a slot rather than throw when the arrays are shorter than requires.
-                        if (sreq < served.Length && sreq < reqC.Length && sserved < served.Length && served[sserved] < reqC[sreq] * timeSpend)
-                            needs[idx++] = req[sreq];
+                        if (r < served.Length && r < reqC.Length && served[r] < reqC[r] * multiplier)
+                            needs[idx++] = req[r];
                     }
                 }
                 else
@@ -151,8 +149,7 @@ namespace DSPRecipeSlots
                     {
                         int sreq = w + shift;
                         if (sreq >= nreq) sreq -= nreq;
-                        int sserved = sreq;
-                        if (sreq < served.Length && sreq < reqC.Length && sserved < served.Length && served[sserved] < reqC[sreq] * timeSpend)
+                        if (sreq < served.Length && sreq < reqC.Length && served[sreq] < reqC[sreq] * multiplier)
                             needs[idx++] = req[sreq];
                     }
                 }
@@ -162,8 +159,7 @@ namespace DSPRecipeSlots
                 {
                     // The counter is shared by every assembler, so about one call in 120 across
                     // the whole factory is logged.
-                    long h = _hit++;
-                    if (h % 120 == 0)
+                    if (_hit++ % 120 == 0)
                         Plugin.Log.LogInfo("[needs] recipe=" + __instance.recipeId + " reqLen=" + nreq + " needs=" + Join(needs) + " served=" + Join(served));
                 }
             }
@@ -203,7 +199,7 @@ namespace DSPRecipeSlots
                                 ac.served[j] += itemCount;
                                 ac.incServed[j] += itemInc;
                                 remainInc = 0;
-                                __result = (int)itemCount;
+                                __result = itemCount;
                                 if (Plugin.Verbose.Value)
                                     Plugin.Log.LogInfo("[insert-int] eid=" + entityId + " item=" + itemId + " slot=" + j + " served=" + ac.served[j]);
                                 return false;
@@ -229,7 +225,7 @@ namespace DSPRecipeSlots
             /// The top byte of ioTargetTypedId is the target type and the low 24 bits are the pool
             /// index; 0x02000005 is assembler 5.
             /// </summary>
-            const uint AssemblerTag = 1u << 25;
+            const uint AssemblerTag = 2u << 24;
             const uint LabTag = 7u << 24;
             static bool Prefix(PlanetFactory __instance, uint ioTargetTypedId, int itemId, byte itemCount, byte itemInc, out byte remainInc, ref int __result)
             {
@@ -268,7 +264,7 @@ namespace DSPRecipeSlots
                             ac.served[j] += itemCount;
                             ac.incServed[j] += itemInc;
                             remainInc = 0;
-                            __result = (int)itemCount;
+                            __result = itemCount;
                             if (Plugin.Verbose.Value)
                                 Plugin.Log.LogInfo("[insert-uint] assembler=" + aid + " item=" + itemId + " slot=" + j + " served=" + ac.served[j]);
                             return false;
@@ -650,7 +646,7 @@ namespace DSPRecipeSlots
     [HarmonyPatch(typeof(PlanetFactory), "PickFrom", new[] { typeof(uint), typeof(int), typeof(int), typeof(int[]), typeof(byte), typeof(byte) }, new[] { ArgumentType.Normal, ArgumentType.Normal, ArgumentType.Normal, ArgumentType.Normal, ArgumentType.Out, ArgumentType.Out })]
     internal static class PickFromUIntPatch
     {
-        const uint AssemblerTag = 1u << 25;
+        const uint AssemblerTag = 2u << 24;
         const uint LabTag = 7u << 24;
         static bool Prefix(PlanetFactory __instance, uint ioTargetTypedId, int offset, int filter, int[] needs, out byte stack, out byte inc, ref int __result)
         {
