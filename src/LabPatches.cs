@@ -143,20 +143,20 @@ namespace DSPRecipeSlots
             {
                 try
                 {
-                    int[] m = LabComponent.matrixIds;
+                    int[] ids = LabComponent.matrixIds;
                     int[] served = __instance.matrixServed;
                     int[] inc = __instance.matrixIncServed;
-                    if (m == null || served == null) return;
-                    int sl = m.Length;
+                    if (ids == null || served == null) return;
+                    int lanes = ids.Length;
                     // needs, matrixServed and matrixIncServed are all brought to the matrix lane
                     // count; served counts and inc points keep their lanes when resized.
-                    if (__instance.needs == null || __instance.needs.Length != sl) __instance.needs = new int[sl];
-                    if (served.Length != sl) { var s = new int[sl]; Array.Copy(served, s, Math.Min(served.Length, sl)); __instance.matrixServed = s; served = s; }
-                    if (inc == null || inc.Length != sl) { var i = new int[sl]; if (inc != null) Array.Copy(inc, i, Math.Min(inc.Length, sl)); __instance.matrixIncServed = i; }
-                    int[] n2 = __instance.needs;
+                    if (__instance.needs == null || __instance.needs.Length != lanes) __instance.needs = new int[lanes];
+                    if (served.Length != lanes) { var grown = new int[lanes]; Array.Copy(served, grown, Math.Min(served.Length, lanes)); __instance.matrixServed = grown; served = grown; }
+                    if (inc == null || inc.Length != lanes) { var grown = new int[lanes]; if (inc != null) Array.Copy(inc, grown, Math.Min(inc.Length, lanes)); __instance.matrixIncServed = grown; }
+                    int[] needs = __instance.needs;
                     // A lane keeps asking for its matrix until 36000 is served there, then asks
                     // for nothing (0).
-                    for (int i = 0; i < sl; i++) n2[i] = served[i] < 36000 ? m[i] : 0;
+                    for (int i = 0; i < lanes; i++) needs[i] = served[i] < 36000 ? ids[i] : 0;
                 }
                 catch (Exception e) { Plugin.Log.LogError("[lab] UpdateNeedsResearch patch: " + e); }
             }
@@ -173,45 +173,45 @@ namespace DSPRecipeSlots
             {
                 RecipeExecuteData d = __instance.recipeExecuteData;
                 if (d == null) return;
-                int[] need = d.requires;
-                int[] have = __instance.needs;
+                int[] req = d.requires;
+                int[] needs = __instance.needs;
                 int[] served = __instance.served;
-                if (need == null || have == null || served == null) return;
-                int needLen = need.Length;
+                if (req == null || needs == null || served == null) return;
+                int nreq = req.Length;
                 // Recipes with six inputs or fewer keep the vanilla result.
-                if (needLen <= 6) return;
+                if (nreq <= 6) return;
                 // Per-lane stock cap. Recipes with timeSpend over 5,400,000 use 6; otherwise 3 per
                 // rounded 10000 of speedOverride plus 3: 0 gives 3, 10000 gives 6, 20000 gives 9.
                 int cap = d.timeSpend > 1200 * 4500L ? 6 : 3 * ((__instance.speedOverride + 5001) / 10000) + 3;
-                int havesLen = have.Length;
-                int num = 0;
+                int needsLen = needs.Length;
+                int filled = 0;
                 // If needs is long enough for every input, each input lane asks in order while
                 // under the cap, and slots past the inputs are zeroed.
-                if (havesLen >= needLen)
+                if (needsLen >= nreq)
                 {
-                    for (int i = 0; i < needLen; i++)
-                        have[i] = (i < served.Length && served[i] < cap) ? need[i] : 0;
-                    for (int i = needLen; i < havesLen; i++) have[i] = 0;
+                    for (int i = 0; i < nreq; i++)
+                        needs[i] = (i < served.Length && served[i] < cap) ? req[i] : 0;
+                    for (int i = nreq; i < needsLen; i++) needs[i] = 0;
                     return;
                 }
                 // With too few needs slots, the scan starts at gameTick modulo the input count and
                 // wraps, so later inputs are not always crowded out. With 8 inputs, 6 slots and
                 // tick 13 the order is 5, 6, 7, 0, 1, 2, 3, 4.
-                int na = (int)(GameMain.gameTick % needLen);
+                int shift = (int)(GameMain.gameTick % nreq);
                 // Keeps the start lane in range should the tick be negative.
-                if (na < 0) na += needLen;
-                for (int step = 0; step < needLen && num < havesLen; step++)
+                if (shift < 0) shift += nreq;
+                for (int step = 0; step < nreq && filled < needsLen; step++)
                 {
-                    int idx = na + step;
-                    if (idx >= needLen) idx -= needLen;
+                    int idx = shift + step;
+                    if (idx >= nreq) idx -= nreq;
                     // Inputs without a served entry count as full.
                     if (idx < served.Length && served[idx] < cap)
-                        have[num++] = need[idx];
+                        needs[filled++] = req[idx];
                 }
-                while (num < havesLen)
+                while (filled < needsLen)
                 {
-                    have[num] = 0;   // no more eligible — clear rest
-                    num++;
+                    needs[filled] = 0;   // no more eligible — clear rest
+                    filled++;
                 }
             }
         }
@@ -255,10 +255,10 @@ namespace DSPRecipeSlots
                     int[] served = __instance.matrixServed;
                     int[] points = LabComponent.matrixPoints;
                     if (served == null || points == null) return true;
-                    int sl = Math.Min(served.Length, points.Length);
+                    int lanes = Math.Min(served.Length, points.Length);
                     // One short lane stops the lab: replicating is cleared, the result is 0 and
                     // the original is skipped. Only lanes present in both arrays are checked.
-                    for (int i = 0; i < sl; i++)
+                    for (int i = 0; i < lanes; i++)
                         if (points[i] > 0 && served[i] < points[i]) { __instance.replicating = false; __result = 0U; return false; }
                 }
                 catch (Exception e) { Plugin.Log.LogError("[lab] InternalUpdateResearch patch: " + e); }
@@ -277,42 +277,42 @@ namespace DSPRecipeSlots
             {
                 try
                 {
-                    int[] a = __instance.matrixServed;
+                    int[] served = __instance.matrixServed;
                     // Six lanes or fewer, or no next lab in range, fall back to the vanilla push.
-                    if (a == null || a.Length <= 6) return true;
-                    int num = __instance.nextLabId; if (num <= 0 || num >= labPool.Length) return true;
-                    LabComponent nx = labPool[num];
+                    if (served == null || served.Length <= 6) return true;
+                    int nextId = __instance.nextLabId; if (nextId <= 0 || nextId >= labPool.Length) return true;
+                    LabComponent next = labPool[nextId];
                     // A next lab whose id no longer matches its slot is unlinked, and nothing is
                     // pushed.
-                    if (nx.id == 0 || nx.id != num) { __instance.nextLabId = 0; return false; }   // stale chain
-                    if (nx.needs == null) return false;
+                    if (next.id == 0 || next.id != nextId) { __instance.nextLabId = 0; return false; }   // stale chain
+                    if (next.needs == null) return false;
                     // Labs with a different recipe or tech receive nothing, and the vanilla push
                     // is skipped too.
-                    if (__instance.recipeId != nx.recipeId || __instance.techId != nx.techId) return false;
-                    int[] b = nx.matrixServed; int[] ca = __instance.matrixIncServed; int[] cb = nx.matrixIncServed;
-                    int[] m = LabComponent.matrixIds;
-                    if (b == null || ca == null || cb == null || m == null) return false;
+                    if (__instance.recipeId != next.recipeId || __instance.techId != next.techId) return false;
+                    int[] nextServed = next.matrixServed; int[] incServed = __instance.matrixIncServed; int[] nextIncServed = next.matrixIncServed;
+                    int[] ids = LabComponent.matrixIds;
+                    if (nextServed == null || incServed == null || nextIncServed == null || ids == null) return false;
                     // Every array is walked only as far as the shortest of served, next served,
                     // matrix ids and next needs.
-                    int n = Math.Min(Math.Min(a.Length, b.Length), Math.Min(m.Length, nx.needs.Length));
+                    int lanes = Math.Min(Math.Min(served.Length, nextServed.Length), Math.Min(ids.Length, next.needs.Length));
                     // Both served arrays are locked while a lane's counts move from one lab to the
                     // other.
-                    lock (a) lock (b)
+                    lock (served) lock (nextServed)
                     {
-                        for (int j = 0; j < n; j++)
+                        for (int j = 0; j < lanes; j++)
                         {
                             // A lane pushes only when the next lab asks for that matrix and this
                             // lab holds at least 7200.
-                            if (nx.needs[j] == m[j] && a[j] >= 7200)
+                            if (next.needs[j] == ids[j] && served[j] >= 7200)
                             {
                                 // Pushes whole multiples of 3600 above the 7200 kept, at most
                                 // 36000. Holding 20000 pushes 10800 and keeps 9200; 7200 pushes 0.
-                                int push = (a[j] - 7200) / 3600 * 3600;
+                                int push = (served[j] - 7200) / 3600 * 3600;
                                 if (push > 36000) push = 36000;
-                                // a[j] is at least 7200 here, so SplitInc never divides by zero.
-                                int pIn = SplitInc(ref a[j], ref ca[j], push);
-                                cb[j] += pIn;
-                                b[j] += push;
+                                // served[j] is at least 7200 here, so SplitInc never divides by zero.
+                                int pushInc = SplitInc(ref served[j], ref incServed[j], push);
+                                nextIncServed[j] += pushInc;
+                                nextServed[j] += push;
                             }
                         }
                     }
@@ -328,13 +328,13 @@ namespace DSPRecipeSlots
             /// </summary>
             private static int SplitInc(ref int n, ref int m, int p)
             {
-                int num = m / n;
-                int num2 = m - num * n;
+                int share = m / n;
+                int rest = m - share * n;
                 n = n - p;
-                num2 -= n;
-                num = num2 > 0 ? num * p + num2 : num * p;
-                m = m - num;
-                return num;
+                rest -= n;
+                share = rest > 0 ? share * p + rest : share * p;
+                m = m - share;
+                return share;
             }
         }
     }

@@ -26,11 +26,11 @@ namespace DSPRecipeSlots
         {
             // An empty stock returns 0 and leaves n and m unchanged.
             if (n == 0) return 0;
-            int num = m / n; int num2 = m - num * n;
-            n = n - p; num2 -= n;
-            num = num2 > 0 ? num * p + num2 : num * p;
-            m = m - num;
-            return num;
+            int share = m / n; int rest = m - share * n;
+            n = n - p; rest -= n;
+            share = rest > 0 ? share * p + rest : share * p;
+            m = m - share;
+            return share;
         }
 
         internal static bool Enabled()
