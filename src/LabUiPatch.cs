@@ -70,48 +70,48 @@ namespace DSPRecipeSlots
         {
             if (w.itemButtons == null || w.itemButtons.Length == 0) return;
             int[] ids = LabComponent.matrixIds;
-            int vanilla = ids != null ? ids.Length : 6;
-            int want = Math.Max(SlotCount, vanilla);
+            int matrixCount = ids != null ? ids.Length : 6;
+            int want = Math.Max(SlotCount, matrixCount);
             // Already widened far enough, so repeat calls do nothing.
             if (Cache.TryGetValue(w, out Full f) && f != null && f.Buttons != null && f.Buttons.Length >= want) return;
-            int tn = w.itemButtons.Length;
-            int n = Math.Max(want, tn);
-            var by = new UIButton[n];
-            var ig = new Image[n];
-            var pg = new Image[n];
-            var txt = new Text[n];
-            var lk = new Image[n];
+            int oldCount = w.itemButtons.Length;
+            int n = Math.Max(want, oldCount);
+            var buttons = new UIButton[n];
+            var icons = new Image[n];
+            var percents = new Image[n];
+            var counts = new Text[n];
+            var locks = new Image[n];
             var incs = new Image[n * 3];
-            for (int i = 0; i < tn; i++)
+            for (int i = 0; i < oldCount; i++)
             {
-                by[i] = w.itemButtons[i];
-                ig[i] = Get(w.itemIcons, i);
-                pg[i] = Get(w.itemPercents, i);
-                txt[i] = w.itemCountTexts != null && i < w.itemCountTexts.Length ? w.itemCountTexts[i] : null;
-                lk[i] = Get(w.itemLocks, i);
+                buttons[i] = w.itemButtons[i];
+                icons[i] = Get(w.itemIcons, i);
+                percents[i] = Get(w.itemPercents, i);
+                counts[i] = w.itemCountTexts != null && i < w.itemCountTexts.Length ? w.itemCountTexts[i] : null;
+                locks[i] = Get(w.itemLocks, i);
                 for (int k = 0; k < 3; k++) if (w.itemIncs != null && i * 3 + k < w.itemIncs.Length) incs[i * 3 + k] = w.itemIncs[i * 3 + k];
             }
             // Extra slots are clones of the first slot under the same parent. Parts not found by
             // path stay null, and if the first slot is null all extra entries stay null.
-            if (tn > 0 && w.itemButtons[0] != null) {
+            if (oldCount > 0 && w.itemButtons[0] != null) {
                 var parent = w.itemButtons[0].transform.parent;
                 var tmpl = w.itemButtons[0].gameObject;
-                for (int i = tn; i < n; i++) {
+                for (int i = oldCount; i < n; i++) {
                     var g = UnityEngine.Object.Instantiate(tmpl, parent);
                     g.name = "circle-ext-" + i;
-                    by[i] = g.GetComponent<UIButton>();
+                    buttons[i] = g.GetComponent<UIButton>();
                     var t = g.transform;
-                    ig[i] = ChildImage(t, "icon");
-                    pg[i] = ChildImage(t, "fg");
-                    txt[i] = ChildText(t, "cnt-text");
-                    lk[i] = ChildImage(t, "locked");
+                    icons[i] = ChildImage(t, "icon");
+                    percents[i] = ChildImage(t, "fg");
+                    counts[i] = ChildText(t, "cnt-text");
+                    locks[i] = ChildImage(t, "locked");
                     for (int k = 0; k < 3; k++) incs[i * 3 + k] = ChildImage(t, "icon/inc-" + (k + 1));
                 }
             }
-            f = new Full { Buttons = by, Icons = ig, Percents = pg, Counts = txt, Locks = lk, Incs = incs };
+            f = new Full { Buttons = buttons, Icons = icons, Percents = percents, Counts = counts, Locks = locks, Incs = incs };
             Cache[w] = f;
             Apply(w, f);
-            Plugin.Log.LogInfo("[lab-ui] matrix slots ready: " + tn + " -> " + n + " (matrixIds=" + vanilla + ")");
+            Plugin.Log.LogInfo("[lab-ui] matrix slots ready: " + oldCount + " -> " + n + " (matrixIds=" + matrixCount + ")");
         }
 
         private static void Apply(UILabWindow w, Full f)
@@ -150,24 +150,24 @@ namespace DSPRecipeSlots
             // When the bound covers every slot, the full arrays are put back instead of trimmed
             // copies.
             if (n >= f.Buttons.Length) { Apply(w, f); return; }
-            var by = new UIButton[n];
-            var ig = new Image[n];
-            var pg = new Image[n];
-            var txt = new Text[n];
-            var lk = new Image[n];
+            var buttons = new UIButton[n];
+            var icons = new Image[n];
+            var percents = new Image[n];
+            var counts = new Text[n];
+            var locks = new Image[n];
             var incs = new Image[n * 3];
             // The cache arrays stay whole; only prefixes are copied for the window.
-            Array.Copy(f.Buttons, by, n);
-            Array.Copy(f.Icons, ig, n);
-            Array.Copy(f.Percents, pg, n);
-            Array.Copy(f.Counts, txt, n);
-            Array.Copy(f.Locks, lk, n);
+            Array.Copy(f.Buttons, buttons, n);
+            Array.Copy(f.Icons, icons, n);
+            Array.Copy(f.Percents, percents, n);
+            Array.Copy(f.Counts, counts, n);
+            Array.Copy(f.Locks, locks, n);
             Array.Copy(f.Incs, incs, n * 3);
-            w.itemButtons = by;
-            w.itemIcons = ig;
-            w.itemPercents = pg;
-            w.itemCountTexts = txt;
-            w.itemLocks = lk;
+            w.itemButtons = buttons;
+            w.itemIcons = icons;
+            w.itemPercents = percents;
+            w.itemCountTexts = counts;
+            w.itemLocks = locks;
             w.itemIncs = incs;
         }
 
@@ -226,17 +226,16 @@ namespace DSPRecipeSlots
             float rightEdge = reg.xMax, leftEdge = reg.xMin + 18f;
             // The leftmost edge of any visible sibling that starts in the right
             // part of the window bounds the grid on the right.
-            var wc = new Vector3[4];
+            var corners = new Vector3[4];
             for (int i = 0; i < t.parent.childCount; i++)
             {
                 // Skips inactive siblings, the grid itself, the lines, anything under one unit
                 // wide or tall, and anything starting in the left 35% of the window.
                 if (t.parent.GetChild(i) is not RectTransform g || g == t || !g.gameObject.activeInHierarchy) continue;
                 if (g.name == "lines") continue;
-                var wcnr = wc;
-                g.GetWorldCorners(wcnr);
-                var bl = root.InverseTransformPoint(wcnr[0]);
-                var tr = root.InverseTransformPoint(wcnr[2]);
+                g.GetWorldCorners(corners);
+                var bl = root.InverseTransformPoint(corners[0]);
+                var tr = root.InverseTransformPoint(corners[2]);
                 if (tr.x - bl.x < 1f || tr.y - bl.y < 1f) continue;
                 if (bl.x <= reg.xMin + reg.width * .35f) continue;
                 rightEdge = Mathf.Min(rightEdge, bl.x);
