@@ -66,8 +66,8 @@ namespace DSPRecipeSlots
         {
             int id = w.assemblerId;
             PlanetData planet = GameMain.localPlanet;
-            PlanetFactory factory = (object)planet != null ? planet.factory : null;
-            if ((object)factory == null || id <= 0) return;
+            PlanetFactory factory = planet != null ? planet.factory : null;
+            if (factory == null || id <= 0) return;
             ref AssemblerComponent a = ref factory.factorySystem.assemblerPool[id];
             // A pool entry whose id differs is not the assembler this window shows, so nothing is
             // drawn.
@@ -121,16 +121,16 @@ namespace DSPRecipeSlots
             if (nOut > 2) EnsureSlots(w, st.Extras, nOut - 2, /*input*/ false, 2);
             for (int i = 0; i < st.Extras.Count; ++i)
             {
-                int captured = i + 2;
+                int product = i + 2;
                 Slot s = st.Extras[i];
                 if (s.Root == null) continue;
-                if (nOut <= captured) { s.Root.SetActive(false); continue; }
+                if (nOut <= product) { s.Root.SetActive(false); continue; }
                 s.Root.SetActive(true);
                 RectTransform rt = (RectTransform)s.Root.transform;
                 // The slot for product 2 sits at 19 + 64 * 2 = 147.
-                rt.anchoredPosition = new Vector2(19f + SlotSize * captured, 0f);
+                rt.anchoredPosition = new Vector2(19f + SlotSize * product, 0f);
                 rt.sizeDelta = new Vector2(SlotSize, SlotSize);
-                FillProduct(s, a, data, captured, w);
+                FillProduct(s, a, data, product, w);
             }
             if (w.productGroup != null) w.productGroup.sizeDelta = new Vector2(SlotSize * Math.Max(1, nOut), SlotSize);
 
@@ -574,9 +574,9 @@ namespace DSPRecipeSlots
         static void TakeProduct(UIAssemblerWindow w, int index)
         {
             PlanetData planet = GameMain.localPlanet;
-            PlanetFactory factory = (object)planet != null ? planet.factory : null;
+            PlanetFactory factory = planet != null ? planet.factory : null;
             Player player = GameMain.mainPlayer;
-            if ((object)factory == null || player == null) return;
+            if (factory == null || player == null) return;
             int id = w.assemblerId;
             if (id <= 0) return;
             ref AssemblerComponent a = ref factory.factorySystem.assemblerPool[id];
